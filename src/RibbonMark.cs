@@ -1,0 +1,15 @@
+/*
+ * Ribbon states and segments, each a From to To range in one colour.
+ */
+using UnityEngine;
+
+namespace Minimap;
+
+internal enum RibbonState : int { None, Live, Stale }
+
+internal struct RibbonSegment
+{
+    internal int From;
+    internal int To;
+    internal Color32 Colour;
+}

@@ -1,0 +1,12 @@
+/*
+ * A four-way choice: no action, wait, recolour or rebuild.
+ */
+namespace Minimap;
+
+internal enum WaterResponse
+{
+    None,
+    Wait,
+    Recolour,
+    Rebuild,
+}
