@@ -1,9 +1,6 @@
 /*
- * Setting choices for distance units and the full map's opening and position.
+ * Setting choice for distance units.
  */
 namespace Minimap;
 
 public enum DistanceUnit { Metres, Yards }
-
-internal enum FullMapMode { Hold, Toggle }
-internal enum FullMapPosition { Left, Centre, Right }

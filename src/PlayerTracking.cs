@@ -21,6 +21,8 @@ internal sealed class PlayerTable {
 
     internal int Capacity => _items.Length;
 
+    internal ref readonly TrackedPlayer this[int i] => ref _items[i];
+
     internal void Update(PlayerSnapshot[] current, int count, float dt) {
         for (int i = 0; i < Count; i++) _items[i].Seen = false;
         // Frame-rate independent easing factor: at dt = 1/60 s, a = 1 − e^(−0.111) ≈ 0.105, so

@@ -99,9 +99,9 @@ namespace Minimap
             _frame = frame;
             RibbonState state = model.State(now);
             // _state is the state actually drawn, chosen by ShotDisplay from the model's state and
-            // showLine; FanShown is given the model's own state.
+            // showLine; FanShown is given that drawn state.
             _state = ShotDisplay.Drawn(state, showLine);
-            _showFan = ShotDisplay.FanShown(state, fanVisible, fan != null && fan.Complete);
+            _showFan = ShotDisplay.FanShown(_state, fanVisible, fan != null && fan.Complete);
             // The charge marker only appears on a Live ribbon, and only while the model reports it
             // visible at now.
             _showCharge = _state == RibbonState.Live && model.ChargeVisible(now);
@@ -188,7 +188,7 @@ namespace Minimap
                 PopulateFan(vh);
                 return;
             }
-            if (_model == null || _state == RibbonState.Missing)
+            if (_model == null || _state == RibbonState.None)
             {
                 return;
             }

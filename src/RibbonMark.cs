@@ -1,11 +1,9 @@
 /*
- * Ribbon states and segments, each a From to To range in one colour.
+ * Ribbon segments, each a From to To range in one colour.
  */
 using UnityEngine;
 
 namespace Minimap;
-
-internal enum RibbonState : int { None, Live, Stale }
 
 internal struct RibbonSegment
 {

@@ -37,6 +37,7 @@ internal sealed class RibbonModel {
     internal bool Overcharged { get; private set; }
     internal float MaxDistance { get; private set; }
     internal RibbonSegment Segment(int i) => _segments[i];
+    internal ShotSample Sample(int i) => _samples[i];
     internal int Generation { get; private set; }
 
     /// Appends the samples from fromInclusive onward, extending the last segment when the run continues.
@@ -46,9 +47,9 @@ internal sealed class RibbonModel {
         // before the join matches the first new one; otherwise a new segment starts at
         // fromInclusive.
         if (run > 0 && _segments[run - 1].To == fromInclusive - 1 && SameRun(in _samples[fromInclusive - 1], in src[fromInclusive]))
-            _segments[run - 1].To = Prediction.MaxSamples;
+            _segments[run - 1].To = SampleCount - 1;
         else
-            _segments[run++] = new RibbonSegment {From = fromInclusive, To = Prediction.MaxSamples,
+            _segments[run++] = new RibbonSegment {From = fromInclusive, To = SampleCount - 1,
                 Colour = ColourFor(in src[fromInclusive])};
         // MaxDistance only grows here, so it keeps the longest distance seen since the last
         // Replace.

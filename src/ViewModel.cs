@@ -141,6 +141,37 @@ internal static class ViewModel
         }
     }
 
+    // Other golfers and their balls, from the table's smoothed positions and yaws. The spectated
+    // golfer is skipped, as the map already follows them; only teammates are pinned to the rim.
+    internal static void AddOthers(ViewState state, PlayerTable table, in OthersOptions options, Vector3 followedWorld)
+    {
+        if (!options.ShowOthers) { return; }
+        Vector2 half = state.Frame.SizePx * 0.5f;
+        for (int index = 0; index < table.Count; index++)
+        {
+            ref readonly TrackedPlayer player = ref table[index];
+            if (!Shown(in player.Snapshot) || IsSpectated(in player.Snapshot, in options)) { continue; }
+            bool teammate = IsTeammate(player.Snapshot.Team, options.LocalTeam);
+            if (options.TeammatesOnly && !teammate) { continue; }
+            // 1 and 2 are MarkerLayer.ColourOf's red and blue; any other team is neutral.
+            byte team = player.Snapshot.Team == Team.Red ? (byte)1 : player.Snapshot.Team == Team.Blue ? (byte)2 : (byte)0;
+            float rotation = HeadingRotation(player.SmoothYaw, state.Frame.YawDeg);
+            if (teammate)
+            {
+                AddPoint(state, MarkerKind.Teammate, player.SmoothPos, half, options.EdgePointers, rotationDeg: rotation, team: team);
+            }
+            else
+            {
+                float metres = Vector2.Distance(new Vector2(player.SmoothPos.x, player.SmoothPos.z), new Vector2(followedWorld.x, followedWorld.z));
+                AddPoint(state, MarkerKind.Opponent, player.SmoothPos, half, false, rotationDeg: rotation, alpha: OpponentAlpha(metres));
+            }
+            if (options.ShowOtherBalls && player.Snapshot.HasBall)
+            {
+                AddPoint(state, MarkerKind.OtherBall, player.Snapshot.Ball, half, false, team: team);
+            }
+        }
+    }
+
     internal static bool Shown(in PlayerSnapshot player) => player.Visible && !player.Invisible;
 
     /// <summary>
