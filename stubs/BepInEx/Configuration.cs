@@ -126,7 +126,7 @@ namespace BepInEx.Configuration
     {
         internal static readonly ManualLogSource Log = new("BepInEx");
         readonly BepInPlugin _owner;
-        readonly Dictionary<(string, string), ConfigEntryBase> _entries = new();
+        internal readonly Dictionary<(string, string), ConfigEntryBase> _entries = new();
         // Values read from the file whose entries are not bound (yet); kept and saved back.
         readonly Dictionary<(string, string), string> _orphans = new();
 

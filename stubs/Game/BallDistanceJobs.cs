@@ -29,18 +29,19 @@ namespace Brimstone
             {
                 float speed = baseInitialSpeed + (fullInitialSpeed - baseInitialSpeed) * normalizedInitialSpeeds[index];
                 float x = initialWorldPosition2d.x, z = initialWorldPosition2d.y;
-                float y = Surface(x, z, secondaryOutOfBoundsHazards, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out int layer, out int hazard);
+                var pools = secondaryOutOfBoundsHazards.ToArray();
+                float y = Surface(x, z, pools, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out int layer, out int hazard);
                 float vx = Mathf.Sin(yawRad) * Mathf.Cos(pitchRad) * speed, vz = Mathf.Cos(yawRad) * Mathf.Cos(pitchRad) * speed;
                 float vy = Mathf.Sin(pitchRad) * speed;
                 float top = Mathf.Max(GameHost.Level.Top, mainOutOfBoundsHazardHeight);
-                for (int i = 0; i < secondaryOutOfBoundsHazards.Length; i++) top = Mathf.Max(top, secondaryOutOfBoundsHazards[i].worldHeight);
+                foreach (var pool in pools) top = Mathf.Max(top, pool.worldHeight);
                 for (int step = 0; step < MaxSteps; step++)
                 {
                     vx -= airDragCoefficient * vx * deltaTime;
                     vz -= airDragCoefficient * vz * deltaTime;
                     vy += (verticalGravity - airDragCoefficient * vy) * deltaTime;
                     x += vx * deltaTime; y += vy * deltaTime; z += vz * deltaTime;
-                    if (y <= top && y <= Surface(x, z, secondaryOutOfBoundsHazards, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out layer, out hazard)) break;
+                    if (y <= top && y <= Surface(x, z, pools, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out layer, out hazard)) break;
                 }
                 estimatedDistances[index] = Result(initialWorldPosition2d, x, z, layer, hazard);
             }
@@ -71,7 +72,8 @@ namespace Brimstone
             {
                 float v = baseInitialSpeed + (fullInitialSpeed - baseInitialSpeed) * normalizedInitialSpeeds[index];
                 float x = initialWorldPosition2d.x, z = initialWorldPosition2d.y;
-                Surface(x, z, secondaryOutOfBoundsHazards, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out int layer, out int hazard);
+                var pools = secondaryOutOfBoundsHazards.ToArray();
+                Surface(x, z, pools, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out int layer, out int hazard);
                 for (int step = 0; step < MaxSteps && hazard < 0 && v > ballFullStopMinDampingSpeed; step++)
                 {
                     float friction = layer >= 0 && layer < ballTerrainPhysicsSettingsPerTerrainLayer.Length ? ballTerrainPhysicsSettingsPerTerrainLayer[layer] : 0f;
@@ -79,7 +81,7 @@ namespace Brimstone
                     if (v < ballFullStopMaxDampingSpeed) v -= ballFullStopLinearDamping * v * deltaTime;
                     x += horizontalDirection.x * v * deltaTime;
                     z += horizontalDirection.y * v * deltaTime;
-                    Surface(x, z, secondaryOutOfBoundsHazards, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out layer, out hazard);
+                    Surface(x, z, pools, mainOutOfBoundsHazardHeight, mainOutOfBoundsHazardType, out layer, out hazard);
                 }
                 estimatedDistances[index] = Result(initialWorldPosition2d, x, z, layer, hazard);
             }
@@ -89,7 +91,7 @@ namespace Brimstone
 
         // The height a falling ball meets at (x, z): the ground, or the main hazard or a pool above
         // it, with the ground's layer (Unknown off the terrain) and the hazard met (-1 for ground).
-        static float Surface(float x, float z, NativeArray<SecondaryOutOfBoundsHazardInstance> pools, float mainHeight,
+        static float Surface(float x, float z, SecondaryOutOfBoundsHazardInstance[] pools, float mainHeight,
             OutOfBoundsHazard mainType, out int layer, out int hazard)
         {
             var region = GameHost.Level.RegionAt(x, z);
@@ -97,9 +99,8 @@ namespace Brimstone
             float surface = region?.HeightAt(x, z) ?? float.NegativeInfinity;
             hazard = -1;
             if (mainHeight > surface) { surface = mainHeight; hazard = (int)mainType; }
-            for (int i = 0; i < pools.Length; i++)
+            foreach (var pool in pools)
             {
-                var pool = pools[i];
                 if (pool.worldHeight <= surface) continue;
                 Vector3 local = pool.worldToLocal.MultiplyPoint3x4(new Vector3(x, pool.worldHeight, z));
                 if (local.x >= pool.localHorizontalMin.x && local.x <= pool.localHorizontalMax.x

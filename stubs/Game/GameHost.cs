@@ -36,18 +36,18 @@ public static class GameHost
         public int Frames, Done;
     }
 
-    // Starts anew: destroys every live object (the plug-in too), then builds the level's scene.
+    // Loads the level's scene as the game does: the previous scene's objects are destroyed (those kept
+    // by DontDestroyOnLoad, like BepInEx's plug-in object, stay), then the level is put together.
     public static void Load(Level level)
     {
-        UnityHost.Reset();
         FreeStatics();
-        CheckpointManager.checkpoints.Clear();
         PlayerInput.UsingGamepad = false;
         Golfers.Clear();
         Moves.Clear();
+        SceneManager.LoadScene(level.Scene);
+        CheckpointManager.checkpoints.Clear();
         Level = level;
         Frame = 0;
-        SceneManager.LoadScene(level.Scene);
         AllocateStatics();
         Build(level);
     }
@@ -124,15 +124,7 @@ public static class GameHost
         int dot = name.IndexOf('.');
         string section = name.Substring(0, dot), key = name.Substring(dot + 1);
         foreach (var plugin in UnityEngine.Object.FindObjectsByType<BaseUnityPlugin>(FindObjectsSortMode.None))
-            Entry(plugin.Config, section, key).SetSerializedValue(value);
-    }
-
-    // Until the BepInEx stand-in has BepInEx's ConfigFile[section, key], its entry table is read here.
-    static BepInEx.Configuration.ConfigEntryBase Entry(BepInEx.Configuration.ConfigFile config, string section, string key)
-    {
-        var entries = (Dictionary<(string, string), BepInEx.Configuration.ConfigEntryBase>)typeof(BepInEx.Configuration.ConfigFile)
-            .GetField("_entries", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(config);
-        return entries[(section, key)];
+            plugin.Config._entries[(section, key)].SetSerializedValue(value);
     }
 
     static void MoveGolfer(ScriptEvent e)

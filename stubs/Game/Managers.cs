@@ -110,8 +110,18 @@ public class TerrainManager : SingletonBehaviour<TerrainManager>
     public static NativeArray<float> AllTerrainHeightOverrides => HasInstance ? Instance.heightOverrides : default;
 
     // The region under a point, null off the terrain.
-    public static Level.Region GetTerrainAtPoint(Vector3 point) =>
-        HasInstance ? GameHost.Level.RegionAt(point.x, point.z) : null;
+    public static Level.Region GetTerrainAtPoint(Vector3 point)
+    {
+        if (!HasInstance) return null;
+        if (point.x != _lastX || point.z != _lastZ || _lastLevel != GameHost.Level)
+            (_lastRegion, _lastX, _lastZ, _lastLevel) = (GameHost.Level.RegionAt(point.x, point.z), point.x, point.z, GameHost.Level);
+        return _lastRegion;
+    }
+
+    // The last point asked about, per thread: a sample asks for the terrain, layer and height there in turn.
+    [System.ThreadStatic] static Level.Region _lastRegion;
+    [System.ThreadStatic] static float _lastX, _lastZ;
+    [System.ThreadStatic] static Level _lastLevel;
 
     public static TerrainLayer GetDominantGlobalLayerAtPoint(Vector3 point) =>
         GetTerrainAtPoint(point)?.Layer ?? TerrainLayer.Unknown;
