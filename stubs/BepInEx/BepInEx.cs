@@ -46,12 +46,10 @@ namespace BepInEx
             BepInExRootPath = bepInExRoot;
             ConfigPath = Path.Combine(bepInExRoot, "config");
             CachePath = Path.Combine(bepInExRoot, "cache");
-            PluginPath = Path.Combine(bepInExRoot, "plugins");
         }
 
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string CachePath { get; private set; }
-        public static string PluginPath { get; private set; }
     }
 }

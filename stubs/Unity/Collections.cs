@@ -3,22 +3,17 @@
 // shared managed buffer, as Unity's share native memory; a scheduled job runs Execute for every index
 // at once, so its handle is always complete.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 
 namespace Unity.Collections
 {
     public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
     public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
 
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)] public sealed class ReadOnlyAttribute : Attribute { }
-
-    public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    public struct NativeArray<T> : IDisposable, IEquatable<NativeArray<T>> where T : struct
     {
         T[] _buffer;
 
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { _buffer = new T[length]; }
-        public NativeArray(T[] array, Allocator allocator) { _buffer = (T[])array.Clone(); }
 
         public bool IsCreated => _buffer != null;
         public int Length => Buffer.Length;
@@ -31,17 +26,10 @@ namespace Unity.Collections
 
         public void Dispose() { _ = Buffer; _buffer = null; }
         public T[] ToArray() => (T[])Buffer.Clone();
-        public void CopyFrom(T[] array) { if (array.Length != Length) throw new ArgumentException("source and destination length must be the same"); Array.Copy(array, Buffer, Length); }
-        public void CopyFrom(NativeArray<T> array) => CopyFrom(array.Buffer);
-        public void CopyTo(T[] array) { if (array.Length != Length) throw new ArgumentException("source and destination length must be the same"); Array.Copy(Buffer, array, Length); }
 
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Buffer).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public bool Equals(NativeArray<T> other) => _buffer == other._buffer;
         public override bool Equals(object obj) => obj is NativeArray<T> other && Equals(other);
         public override int GetHashCode() => _buffer?.GetHashCode() ?? 0;
-        public static bool operator ==(NativeArray<T> left, NativeArray<T> right) => left.Equals(right);
-        public static bool operator !=(NativeArray<T> left, NativeArray<T> right) => !left.Equals(right);
     }
 
     public struct NativeReference<T> : IDisposable, IEquatable<NativeReference<T>> where T : unmanaged
@@ -49,7 +37,6 @@ namespace Unity.Collections
         sealed class Box { public T Value; }
         Box _box;
 
-        public NativeReference(Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { _box = new Box(); }
         public NativeReference(T value, Allocator allocator) { _box = new Box { Value = value }; }
 
         public bool IsCreated => _box != null;
@@ -71,7 +58,6 @@ namespace Unity.Jobs
 {
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
         public static void ScheduleBatchedJobs() { }
     }
@@ -87,11 +73,6 @@ namespace Unity.Jobs
         {
             for (int i = 0; i < arrayLength; i++) jobData.Execute(i);
             return default;
-        }
-
-        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor
-        {
-            for (int i = 0; i < arrayLength; i++) jobData.Execute(i);
         }
     }
 }

@@ -3,7 +3,6 @@
 // and rect transforms, Time, Screen, Application, SystemInfo, Resources, Physics, Camera and the frame
 // step UnityHost.Step that a host calls once per frame.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.Rendering;
@@ -14,17 +13,6 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
-    }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -49,7 +37,6 @@ namespace UnityEngine
             return ReferenceEquals(x, y);
         }
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object exists) => exists != null;
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -58,7 +45,6 @@ namespace UnityEngine
             if (UnityHost.InStep) { obj._pendingDestroy = true; UnityHost.Pending.Add(obj); }
             else UnityHost.DestroyNow(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (obj is not null) UnityHost.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -84,11 +70,6 @@ namespace UnityEngine
             var all = FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
             return all.Length > 0 ? all[0] : null;
         }
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            var all = FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public sealed class GameObject : Object
@@ -99,7 +80,6 @@ namespace UnityEngine
         internal Scene _scene;
         Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -113,10 +93,8 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public Scene scene => transform.root.gameObject._scene;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool CompareTag(string tag) => this.tag == tag;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !_destroyed && _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
@@ -136,9 +114,6 @@ namespace UnityEngine
                 if (componentType == typeof(RectTransform) && _transform is not RectTransform) ReplaceTransform(new RectTransform());
                 return _transform;
             }
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c._go = this;
             _components.Add(c);
@@ -166,13 +141,6 @@ namespace UnityEngine
             foreach (var c in _components) if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in _components) if (!c._destroyed && c is T t) list.Add(t);
-            return list.ToArray();
-        }
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
@@ -190,16 +158,6 @@ namespace UnityEngine
             foreach (var c in go._components) if (!c._destroyed && c is T t) list.Add(t);
             foreach (var child in go._transform._children) Collect(child.gameObject, includeInactive, list);
         }
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = _transform; t != null; t = t._parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                var c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
     }
 
     public class Component : Object
@@ -210,15 +168,10 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
         public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
-        public string tag { get => _go.tag; set => _go.tag = value; }
         public bool CompareTag(string tag) => _go.CompareTag(tag);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -234,7 +187,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform _parent;
         internal readonly List<Transform> _children = new();
@@ -244,22 +197,9 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent { get => _parent; }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : 0;
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Math.Clamp(index, 0, _parent._children.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == _parent) return;
@@ -280,7 +220,6 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0f ? a : a / b;
 
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
@@ -296,8 +235,6 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Matrix4x4 localToWorldMatrix
@@ -310,11 +247,7 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }
 
     // A rect transform keeps anchors, pivot, sizeDelta and anchoredPosition; its rect comes from the
@@ -384,7 +317,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
         public static Camera main
         {
             get
@@ -400,20 +332,11 @@ namespace UnityEngine
     {
         public float mass { get; set; } = 1f;
         public float maxAngularVelocity { get; set; } = 7f;
-        public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public sealed class SphereCollider : Collider
+    public sealed class SphereCollider : Component
     {
         public float radius { get; set; } = 0.5f;
-        public Vector3 center { get; set; }
     }
 
     public static class Time
@@ -424,7 +347,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup => (float)UnityHost.Clock.Elapsed.TotalSeconds;
     }
 
     // Screen size; the host may set it (Unity's own are read-only).
@@ -436,8 +358,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string version { get; set; } = "1.0";
-        public static bool isPlaying => true;
+        public static string version { get; } = "1.0";
     }
 
     public static class SystemInfo
@@ -461,21 +382,17 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new(0f, -9.81f, 0f);
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 
     // The host's side of the engine: one call per frame, and a reset between runs.
     public static class UnityHost
     {
-        internal static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         internal static bool InStep;
         internal static readonly List<Object> Pending = new();
         static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
@@ -613,8 +530,6 @@ namespace UnityEngine.SceneManagement
         readonly string _name;
         internal Scene(string name) { _name = name; }
         public string name => _name;
-        public bool IsValid() => _name != null;
-        public bool isLoaded => _name != null;
         public override string ToString() => _name;
     }
 

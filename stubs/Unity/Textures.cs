@@ -57,7 +57,6 @@ namespace UnityEngine
         bool _readable = true;
         static Texture2D _white;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -191,7 +190,6 @@ namespace UnityEngine
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             : this(new RenderTextureDescriptor(width, height, format, depth) { sRGB = readWrite != RenderTextureReadWrite.Linear }) { }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
         public RenderTexture(RenderTextureDescriptor desc)
         {
             _desc = desc;
@@ -200,11 +198,8 @@ namespace UnityEngine
         }
 
         public static RenderTexture active { get; set; }
-        public RenderTextureDescriptor descriptor => _desc;
-        public int depth => _desc.depthBufferBits;
         public bool sRGB => _desc.sRGB;
         public bool useMipMap { get => _desc.useMipMap; set => _desc.useMipMap = value; }
-        public bool autoGenerateMips { get => _desc.autoGenerateMips; set => _desc.autoGenerateMips = value; }
         public override int mipmapCount => !_desc.useMipMap ? 1 : _desc.mipCount > 0 ? Math.Min(_desc.mipCount, FullChain(_width, _height)) : FullChain(_width, _height);
 
         public bool Create() { _created = true; Level(0); return true; }
@@ -238,14 +233,11 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         // pivot is given normalised and kept in pixels, as Unity's Sprite.pivot reports it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
@@ -269,17 +261,10 @@ namespace UnityEngine
     public class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public static class Graphics
     {
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            for (int mip = 0; mip < Math.Min(src.mipmapCount, dst.mipmapCount); mip++)
-                CopyTexture(src, 0, mip, 0, 0, src.LevelWidth(mip), src.LevelHeight(mip), dst, 0, mip, 0, 0);
-        }
-
         // Copies a region of one mip level into another texture's mip level, the pixels as they are.
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
             Texture dst, int dstElement, int dstMip, int dstX, int dstY)
@@ -300,12 +285,11 @@ namespace UnityEngine
     // keeps state and draws nothing.
     public static class GL
     {
-        public const int LINES = 1, LINE_STRIP = 2, TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7;
+        public const int QUADS = 7;
         public static bool sRGBWrite { get; set; }
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-        public static void LoadOrtho() { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }

@@ -13,11 +13,9 @@ namespace UnityEngine.UI
         readonly List<int> _indices = new();
 
         public int currentVertCount => _positions.Count;
-        public int currentIndexCount => _indices.Count;
         // Host-side: the mesh as built.
         public IReadOnlyList<Vector3> Positions => _positions;
         public IReadOnlyList<Color32> Colors => _colors;
-        public IReadOnlyList<int> Indices => _indices;
 
         public void Clear() { _positions.Clear(); _colors.Clear(); _indices.Clear(); }
 
