@@ -11,8 +11,8 @@ public class FullMapTests
     public void FullMapByKeyOrButtonIsFittedZoomedPlacedAndPausesPitchAndLook()
     {
         Host.Start(Host.Level(), "General.FullMapPosition = Right");
-        Host.RunUntil(() => ShotTests.View() != null && HoleContext.Hole != null);
-        var view = ShotTests.View();
+        Host.RunUntil(() => Host.View != null && HoleContext.Hole != null);
+        var view = Host.View;
         var golfer = GameManager.LocalPlayerAsGolfer;
         var camera = CameraModuleController.Instance.orbit;
         Host.Do("""{"do":"aim"}""");   // the wheel now changes the swing pitch

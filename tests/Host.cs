@@ -38,6 +38,10 @@ static class Host
 
     internal static Plugin Plugin;
 
+    // The plug-in's view, which nothing outside Plugin holds.
+    internal static MinimapView View =>
+        (MinimapView)typeof(Plugin).GetField("_view", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Plugin);
+
     internal static Level Level(string json = SmallHole) => global::Level.Parse(json);
 
     // Starts anew with the given settings already in the .cfg ("Section.Key = value"), the

@@ -13,9 +13,6 @@ public class ShotTests
 {
     static readonly Color32 White = new(255, 255, 255, 255);
 
-    internal static MinimapView View() =>
-        (MinimapView)typeof(Plugin).GetField("_view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Host.Plugin);
-
     static UnityEngine.UI.VertexHelper Mesh() => Object.FindObjectsByType<RibbonGraphic>(FindObjectsSortMode.None).Single().LastMesh;
 
     static List<Vector2> Whites() => Mesh().Positions.Where((p, i) => Mesh().Colors[i].Equals(White)).Select(p => (Vector2)p).ToList();
@@ -23,14 +20,14 @@ public class ShotTests
     static void StartAtTheTee(params string[] settings)
     {
         Host.Start(Host.Level(), settings);
-        Host.RunUntil(() => View() != null && HoleContext.Hole != null);
+        Host.RunUntil(() => Host.View != null && HoleContext.Hole != null);
     }
 
     [Fact]
     public void ShotRibbonFillsFromThePowerBarHooksWithFlagTickChargeDiscAndAutoZoom()
     {
         StartAtTheTee("ShotRange.ShowRibbon = true");
-        Assert.Equal(160f, View().MetresAcross);
+        Assert.Equal(160f, Host.View.MetresAcross);
         Host.Do("""{"do":"aim"}""");
         Host.Run(2);
         Host.Do("""{"do":"power","power":0.5}""");
@@ -46,7 +43,7 @@ public class ShotTests
         Assert.Equal(Mathf.RoundToInt(PlayerGolfer.desiredDistanceRequiredNormalizedSpeed.Value * 300f), m.FlagIndex);
         Assert.Equal(150, m.ChargeIndex);
         // White: the flag tick's quad (centred on the flag sample), then the charge disc (centre first).
-        var frame = View().State.Frame;
+        var frame = Host.View.State.Frame;
         var whites = Whites();
         Assert.Equal(4 + 13, whites.Count);
         Assert.True((whites.Take(4).Aggregate((a, b) => a + b) / 4f - frame.WorldToMap(m.Sample(m.FlagIndex).PosWorld)).magnitude < 0.01f);
@@ -54,7 +51,7 @@ public class ShotTests
 
         Host.Run(30);   // the disc fades after 0.3 s; the view eases out to fit the 210 m line
         Assert.Equal(4, Whites().Count);
-        Assert.True(View().MetresAcross > 300f, "auto zoom: " + View().MetresAcross);
+        Assert.True(Host.View.MetresAcross > 300f, "auto zoom: " + Host.View.MetresAcross);
 
         Host.Do("""{"do":"stopAim"}""");   // leaving aim: grey for half a second, then gone
         Host.Run(1);
@@ -71,7 +68,7 @@ public class ShotTests
         StartAtTheTee("ShotRange.ShowReachFan = true");
         Host.Do("""{"do":"move","to":[15,30]}""");   // away from the ball at (0, 2)
         Host.Do("""{"do":"aim"}""");
-        var fan = View().Fan;
+        var fan = Host.View.Fan;
         Host.RunUntil(() => fan.Visible, 10);
 
         Assert.Equal(32, fan.Model.Directions);

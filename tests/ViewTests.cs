@@ -11,7 +11,7 @@ namespace Minimap.Tests;
 
 public class ViewTests
 {
-    static MinimapView View => (MinimapView)typeof(Plugin).GetField("_view", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Host.Plugin);
+    static MinimapView View => Host.View;
 
     static MarkerState[] Markers(MarkerKind kind) => View.State.Markers.Take(View.State.MarkerCount).Where(m => m.Kind == kind).ToArray();
 
