@@ -103,10 +103,11 @@ namespace Minimap
             tex = null;
             if (!File.Exists(path)) return false;
 
+            Texture2D loaded = null;
             try
             {
                 // LoadImage replaces this placeholder size with the image's own.
-                var loaded = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+                loaded = new Texture2D(2, 2, TextureFormat.RGBA32, true);
                 if (!ImageConversion.LoadImage(loaded, File.ReadAllBytes(path)))
                 {
                     UnityEngine.Object.Destroy(loaded);
@@ -130,8 +131,9 @@ namespace Minimap
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("Could not read the saved map " + path + ": " + e.Message);
-                // On failure the method returns false with tex left null, and callers then build
-                // the map.
+                // On failure the texture is destroyed and the method returns false with tex left
+                // null, and callers then build the map.
+                if (loaded != null) UnityEngine.Object.Destroy(loaded);
                 return false;
             }
         }

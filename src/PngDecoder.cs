@@ -1,7 +1,8 @@
 /*
  * Turns the bytes of a PNG file into Color32 pixels, bottom row first, in managed code only.
- * TryDecode wraps Decode and turns stream, format, range and argument errors into false. Decode
- * walks the chunks, joins the compressed image data, inflates it and undoes each row's filter.
+ * TryDecode wraps Decode and turns stream, format, range, argument, overflow and out-of-memory
+ * errors into false. Decode walks the chunks, joins the compressed image data, inflates it and
+ * undoes each row's filter.
  * Only 8-bit, non-interlaced RGB and RGBA images pass; anything else gives false.
  */
 using System;
@@ -25,7 +26,8 @@ namespace Minimap
             pixels = null; width = height = 0;
             try { return Decode(file, out pixels, out width, out height); }
             catch (Exception e) when (e is IOException || e is InvalidDataException
-                                      || e is IndexOutOfRangeException || e is ArgumentException)
+                                      || e is IndexOutOfRangeException || e is ArgumentException
+                                      || e is OverflowException || e is OutOfMemoryException)
             { pixels = null; return false; }
         }
 
@@ -68,9 +70,10 @@ namespace Minimap
             if (!sawEnd || bpp == 0 || idat.Length < 2) return false;
 
             // zlib: two header bytes, then deflate (the adler sum is not checked)
-            int rowBytes = width * bpp;
+            int rowBytes = checked(width * bpp);
             // Each row is one filter byte plus width * bpp bytes, so a 100-pixel RGBA image has
-            // rows of 401 bytes; the total is multiplied as long.
+            // rows of 401 bytes; the total is multiplied as long, and a size past the array limit
+            // throws.
             var raw = new byte[(long)height * (rowBytes + 1)];
             // The two zlib header bytes are skipped because DeflateStream reads raw deflate data.
             idat.Position = 2;

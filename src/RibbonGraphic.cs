@@ -56,6 +56,7 @@ namespace Minimap
         private bool _showCharge;
         private bool _builtShowCharge;
         private bool _showFlag;
+        private bool _builtShowFlag;
         private bool _aimShow;
         private Vector2 _aimBall;
         private float _aimYaw;
@@ -112,6 +113,7 @@ namespace Minimap
             if (model.Version == _builtVersion
                 && _state == _builtState
                 && _showCharge == _builtShowCharge
+                && _showFlag == _builtShowFlag
                 && _showFan == _builtShowFan
                 && (!_showFan || fan.Version == _builtFanVersion)
                 && (!_showCharge || (model.ChargeIndex == _builtCharge
@@ -126,6 +128,7 @@ namespace Minimap
             _builtVersion = model.Version;
             _builtState = _state;
             _builtShowCharge = _showCharge;
+            _builtShowFlag = _showFlag;
             _builtCharge = model.ChargeIndex;
             _builtOver = model.Overcharged;
             _builtFrame = frame;

@@ -43,19 +43,21 @@ internal sealed class RibbonModel {
     /// Appends the samples from fromInclusive onward, extending the last segment when the run continues.
     internal void Extend(ShotSample[] src, int fromInclusive) {
         int run = SegmentCount;
-        // Merges only when the last segment ends right before fromInclusive and the stored sample
-        // before the join matches the first new one; otherwise a new segment starts at
-        // fromInclusive.
-        if (run > 0 && _segments[run - 1].To == fromInclusive - 1 && SameRun(in _samples[fromInclusive - 1], in src[fromInclusive]))
-            _segments[run - 1].To = SampleCount - 1;
-        else
-            _segments[run++] = new RibbonSegment {From = fromInclusive, To = SampleCount - 1,
-                Colour = ColourFor(in src[fromInclusive])};
+        // Segments from the join on are dropped and one across it ends before it, so the new
+        // samples are grouped afresh.
+        while (run > 0 && _segments[run - 1].From >= fromInclusive) run--;
+        if (run > 0 && _segments[run - 1].To >= fromInclusive) _segments[run - 1].To = fromInclusive - 1;
         // MaxDistance only grows here, so it keeps the longest distance seen since the last
         // Replace.
         for (int i = fromInclusive; i < SampleCount; i++) {
             _samples[i] = src[i];
             MaxDistance = Mathf.Max(MaxDistance, _samples[i].Distance);
+            // Merges only when the last segment ends right before sample i and the sample before
+            // it matches; otherwise a new segment starts at i.
+            if (run > 0 && _segments[run - 1].To == i - 1 && SameRun(in _samples[i - 1], in _samples[i]))
+                _segments[run - 1].To = i;
+            else
+                _segments[run++] = new RibbonSegment {From = i, To = i, Colour = ColourFor(in _samples[i])};
         }
         SegmentCount = run;
         Version++;

@@ -162,6 +162,9 @@ public class MapRulesTests
         Assert.False(PngDecoder.TryDecode(Png(px, 7, 5, 4, y => 0, depth: 16), out _, out _, out _));
         Assert.False(PngDecoder.TryDecode(Png(px, 7, 5, 4, y => 0, interlace: 1), out _, out _, out _));
         Assert.False(PngDecoder.TryDecode(Png(px, 7, 5, 4, y => 5), out _, out _, out _));
+        var huge = cache.ToArray();
+        huge[16] = huge[20] = 0x7f;   // a header of about 2 billion by 2 billion pixels
+        Assert.False(PngDecoder.TryDecode(huge, out got, out _, out _));
     }
 
     [Fact]

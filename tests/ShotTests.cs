@@ -52,6 +52,10 @@ public class ShotTests
         Host.Run(30);   // the disc fades after 0.3 s; the view eases out to fit the 210 m line
         Assert.Equal(4, Whites().Count);
         Assert.True(Host.View.MetresAcross > 300f, "auto zoom: " + Host.View.MetresAcross);
+        Host.Run(200);   // the zoom settles, so only the setting changes
+        Settings.ShowFlagTick.Value = false;   // the tick goes with its setting
+        Host.Run(1);
+        Assert.Empty(Whites());
 
         Host.Do("""{"do":"stopAim"}""");   // leaving aim: grey for half a second, then gone
         Host.Run(1);
@@ -109,6 +113,11 @@ public class ShotTests
         Assert.Equal(150f, m.MaxDistance);
         Assert.Equal(samples[123].PosWorld, m.Sample(123).PosWorld);
         Assert.Equal(150, m.FlagIndex);
+        var later = samples.ToArray();   // a later portion from 150 on, rough from 280
+        for (int i = 280; i < later.Length; i++) later[i].Layer = (byte)TerrainLayer.Rough;
+        m.Extend(later, 150);
+        Assert.Equal(new[] { (0, 99), (100, 199), (200, 249), (250, 250), (251, 279), (280, 300) },
+            Enumerable.Range(0, m.SegmentCount).Select(s => (m.Segment(s).From, m.Segment(s).To)));
 
         // Hidden at 10 s (leaving aim keeps the first hide time): live before, stale for half a second, then none.
         m.Sync(false, true, 7, 10f);
