@@ -13,7 +13,7 @@ using UnityEngine;
 namespace Minimap;
 
 /// <summary>
-/// The Minimap's own picture of the hole (design.md §10b, §22.3). MapCamera's target is not usable: at some
+/// The Minimap's own picture of the hole. MapCamera's target is not usable: at some
 /// resolutions its capture comes back black, so we draw the terrain's mesh texture ourselves, into a target of
 /// our own. Drawn pieces: a neutral ground, the mesh texture stretched over the world rectangle it covers
 /// (which is the world-to-picture mapping, since the Minimap's own view is what is drawn), and detail tiles on
@@ -22,7 +22,7 @@ namespace Minimap;
 /// </summary>
 internal sealed class MapCompositor
 {
-    /// <summary>Seconds a detail tile takes to replace the tile beneath it, so it does not pop in (design.md §9).</summary>
+    /// <summary>Seconds a detail tile takes to replace the tile beneath it, so it does not pop in.</summary>
     private const float TileFadeSeconds = 0.25f;
 
     /// <summary>
@@ -70,7 +70,7 @@ internal sealed class MapCompositor
 
     /// <summary>
     /// Draws the picture into the target, sized to the map's area on screen: <paramref name="scale"/> pixels per
-    /// canvas unit, so the picture is as sharp as the canvas it stands behind (design.md §10b).
+    /// canvas unit, so the picture is as sharp as the canvas it stands behind.
     /// </summary>
     internal void Render(MapFrame frame, Vector2 sizeCanvas, float scale, Texture map, Rect mapWorld, System.Collections.Generic.List<DetailTiles.Tile> tiles, float now)
     {
@@ -95,7 +95,7 @@ internal sealed class MapCompositor
         // Clears only colour, to transparent; the target has no depth buffer.
         GL.Clear(false, true, Color.clear);
 
-        Vector2 half = new(w * 0.5f, h * 0.5f);    // picture pixels from the recentring (design.md §3.3)
+        Vector2 half = new(w * 0.5f, h * 0.5f);    // picture pixels from the recentring
         DrawQuad(_outOfBounds, new Vector2(0f, 0f), new Vector2(w, 0f), new Vector2(w, h), new Vector2(0f, h), 1f);
 
         // Draw order sets what covers what: the hole's texture goes over the ground, then the

@@ -12,12 +12,11 @@ using UnityEngine.UI;
 namespace Minimap;
 
 /// <summary>
-/// The markers, as a fixed pool of Images whose sprites are set only when a slot's kind of marker changes
-/// (design.md §21.1).
+/// The markers, as a fixed pool of Images whose sprites are set only when a slot's kind of marker changes.
 /// </summary>
 internal sealed class MarkerLayer
 {
-    /// <summary>Generous: the rim list can be longer than the eight gameplay rim tips (design.md §20.1).</summary>
+    /// <summary>Generous: the rim list can be longer than the eight gameplay rim tips.</summary>
     private const int PoolSize = 128;
 
     /// <summary>
@@ -52,7 +51,7 @@ internal sealed class MarkerLayer
 
     /// <summary>
     /// Positions the pool from the frame's model. Colour and scale are per marker, because one class of marker
-    /// (a score ball) covers every colour (design.md §12.2).
+    /// (a score ball) covers every colour.
     /// </summary>
     internal void Apply(ViewState state, float time)
     {
@@ -131,7 +130,7 @@ internal sealed class MarkerLayer
         _ => Sprites.Dot,
     };
 
-    /// <summary>A marker's size in canvas units (design.md §21.5).</summary>
+    /// <summary>A marker's size in canvas units.</summary>
     private static float SizeOf(MarkerKind kind) => kind switch
     {
         MarkerKind.LocalArrow => 22f,
@@ -147,11 +146,11 @@ internal sealed class MarkerLayer
         _ => 7f,
     };
 
-    // Colours are chosen to be seen rather than copied from the game's (design.md §12.1).
+    // Colours are chosen to be seen rather than copied from the game's.
     private static readonly Color32 White = new(255, 255, 255, 255);
     private static readonly Color32 TeeGrey = new(190, 190, 196, 255);
     private static readonly Color32 Neutral = new(205, 205, 210, 255);
-    /// <summary>Green, for a teammate under the No teams setting (design.md §26).</summary>
+    /// <summary>Green, for a teammate under the No teams setting.</summary>
     private static readonly Color32 NoTeamGreen = new(96, 204, 124, 255);
     /// <summary>
     /// Indexed by an item box's Variant in ColourOf.

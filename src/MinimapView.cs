@@ -14,17 +14,16 @@ using UnityEngine.UI;
 namespace Minimap;
 
 /// <summary>
-/// The Minimap, as a screen-space overlay canvas the game does not own, drawn over the game's HUD
-/// (design.md §17, §20.3).
+/// The Minimap, as a screen-space overlay canvas the game does not own, drawn over the game's HUD.
 /// </summary>
 internal sealed class MinimapView
 {
-    /// <summary>Inset of the content from the instrument frame's edge (design.md §11.2).</summary>
+    /// <summary>Inset of the content from the instrument frame's edge.</summary>
     private const float Padding = 0f;
 
     /// <summary>
     /// How far behind the ball the picture sits, as a fraction of the shown stretch —
-    /// 20%, so that forward of the ball is visible (design.md §19.1).
+    /// 20%, so that forward of the ball is visible.
     /// </summary>
     private const float OffsetFraction = 0.2f;
 
@@ -33,7 +32,7 @@ internal sealed class MinimapView
     private readonly CanvasGroup _group;
     private readonly RectTransform _canvasRect;
 
-    /// <summary>The instrument's area, placed and sized by <see cref="SetLayout"/> (design.md §4.1).</summary>
+    /// <summary>The instrument's area, placed and sized by <see cref="SetLayout"/>.</summary>
     private readonly RectTransform _frame;
 
     private readonly RectTransform _content;
@@ -58,7 +57,7 @@ internal sealed class MinimapView
     private readonly MarkerLayer _markers;
     private readonly RibbonGraphic _ribbon;
 
-    /// <summary>Set by the host section: the open menu's own map (design.md §28a.2), which moves the view the way the minimap does.</summary>
+    /// <summary>Set by the host section: the open menu's own map, which moves the view the way the minimap does.</summary>
     internal ReachFan Fan { get; set; }
     internal ViewState State => _state;
     internal Canvas Canvas => _canvas;
@@ -66,7 +65,7 @@ internal sealed class MinimapView
     /// <summary>Metres across; set by the menu from the setting, read by the per-frame tick.</summary>
     internal float MetresAcross { get; set; }
 
-    /// <summary>Set while the world map is open: the same view, fixed on what it names, at the camera's angle and reach (design.md §28a.7–§28a.8).</summary>
+    /// <summary>Set while the world map is open: the same view, fixed on what it names, at the camera's angle and reach.</summary>
     internal FullMapView? FullMap { get; set; }
 
     /// <summary>
@@ -77,7 +76,7 @@ internal sealed class MinimapView
 
     internal MinimapView()
     {
-        Sprites.Create();   // the overlay's authored pixel art, once (design.md §21.1)
+        Sprites.Create();   // the overlay's authored pixel art, once
 
         _root = new GameObject("Minimap", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster), typeof(CanvasGroup));
         // The canvas survives scene loads, so only Destroy removes it.
@@ -86,10 +85,10 @@ internal sealed class MinimapView
         try
         {
             _canvas = _root.GetComponent<Canvas>();
-            _canvas.renderMode = RenderMode.ScreenSpaceOverlay;   // the ranking overlay's canvas mode (design.md §5.5)
+            _canvas.renderMode = RenderMode.ScreenSpaceOverlay;   // the ranking overlay's canvas mode
             _canvas.sortingOrder = 50;                            // above the ranking overlays, below eInGameMenu (1000)
 
-            // Pixel-accurate shapes and border width across resolutions (design.md §11.2, §21.7).
+            // Pixel-accurate shapes and border width across resolutions.
             var scaler = _root.GetComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             // Scales against a 1920 x 1080 reference, weighted halfway between width and height;
@@ -107,7 +106,7 @@ internal sealed class MinimapView
             _canvasRect = _root.GetComponent<RectTransform>();
 
             // The instrument laid out in place of the game's compass; everything anchors inside it, so a later
-            // resize or relocation of the instrument repositions everything frame to frame (design.md §11.2, §11.4).
+            // resize or relocation of the instrument repositions everything frame to frame.
             _frame = NewRect("Frame", _canvasRect);
             // Anchored and pivoted at the canvas's bottom-left, so SetLayout's rect is measured in
             // canvas units from that corner.
@@ -119,7 +118,7 @@ internal sealed class MinimapView
             _content.anchorMax = Vector2.one;
             _content.offsetMin = new Vector2(Padding, Padding);
             _content.offsetMax = new Vector2(-Padding, -Padding);
-            _content.gameObject.AddComponent<RectMask2D>();   // never draws outside the bezel (design.md §11.2)
+            _content.gameObject.AddComponent<RectMask2D>();   // never draws outside the bezel
 
             var mapRt = NewRect("Map", _content);
             mapRt.anchorMin = Vector2.zero;
@@ -176,7 +175,7 @@ internal sealed class MinimapView
         if (_root != null) UnityEngine.Object.Destroy(_root);
     }
 
-    /// <summary>Places and sizes the instrument frame on the canvas (design.md §4.2).</summary>
+    /// <summary>Places and sizes the instrument frame on the canvas.</summary>
     internal void SetLayout(Rect rect)
     {
         _frame.anchoredPosition = rect.position;
@@ -192,7 +191,7 @@ internal sealed class MinimapView
         // While the world map is open UpdateZoom is skipped, so _zoom keeps its last value and
         // eases on from there once the map closes.
         if (FullMap.HasValue) MetresAcross = FullMap.Value.MetresAcross;
-        else UpdateZoom(dt);   // once per frame, here: it owns the zoom's step state (design.md §7.4)
+        else UpdateZoom(dt);   // once per frame, here: it owns the zoom's step state
 
         // Runs after the zoom step, because ReadGame copies MetresAcross into the inputs.
         ViewInputs inputs = ReadGame(dt);
@@ -216,7 +215,7 @@ internal sealed class MinimapView
         _markers.Apply(_state, Time.unscaledTime);
     }
 
-    // Zoom easing (design.md §11.5, §7.4): smooth glide plus asymmetric step snap, frame-rate independent.
+    // Zoom easing: smooth glide plus asymmetric step snap, frame-rate independent.
     private float _zoom;
     /// <summary>
     /// The eased camera yaw; it is seeded from the first raw value rather than eased up from zero.
@@ -224,11 +223,11 @@ internal sealed class MinimapView
     private float _yaw;
     private bool _yawInitialised;
 
-    /// <summary>Whether a watched player is aiming a swing — probing their golfer network view; on the net mod so a host failure shows (design.md §28a.6, §15.13).</summary>
+    /// <summary>Whether a watched player is aiming a swing — probing their golfer network view; on the net mod so a host failure shows.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static bool IsAimingSwing(PlayerGolfer golfer) => golfer.IsAimingSwingNetworked();
 
-    /// <summary>What this frame's ribbon belongs to, set by <see cref="ReadGame"/>: a watched player's aim rather than the local estimate's (design.md §28a.6).</summary>
+    /// <summary>What this frame's ribbon belongs to, set by <see cref="ReadGame"/>: a watched player's aim rather than the local estimate's.</summary>
     private bool _aimShow;
     /// <summary>
     /// The ball's position on the ground plane as (x, z), and the watched player's body yaw, for
@@ -270,7 +269,7 @@ internal sealed class MinimapView
         if (FullMap is { } fm)
         {
             // The world map's view: the course wholly, not at the minimap's reach and its 20% lead, fixed at the
-            // centre the big map had (design.md §28a.7).
+            // centre the big map had.
             inputs.FixedView = true;
             inputs.FixedCentre = fm.CentreWorld;
             inputs.FixedYawDeg = fm.YawDeg;
@@ -303,7 +302,7 @@ internal sealed class MinimapView
             {
                 inputs.SpectatedBall = ball.transform.position;
                 inputs.SpectatedBallMoving = !ball.IsStationary;
-                // The watched player's aim line shows only while they are aiming a swing (design.md §28a.6).
+                // The watched player's aim line shows only while they are aiming a swing.
                 if (Settings.ShowRibbon.Value && GameAccess.FeatureWorks("the watched player's aim line") && IsAimingSwing(spectated.AsGolfer))
                 {
                     _aimShow = true;
@@ -313,7 +312,7 @@ internal sealed class MinimapView
             }
         }
 
-        // The yaw that rotates the picture is eased (design.md §7.4, §11.5) so a camera turn does not snap it.
+        // The yaw that rotates the picture is eased so a camera turn does not snap it.
         float rawYaw = GameAccess.TryGetCameraYaw(out float num) ? num : main != null ? main.transform.eulerAngles.y : 0f;
         if (!_yawInitialised) { _yaw = rawYaw; _yawInitialised = true; }
         // On the first frame _yaw already equals rawYaw, so the picture starts with no swing.
@@ -325,7 +324,7 @@ internal sealed class MinimapView
             // Cup and tee are filled only while a hole is known.
             inputs.HasCup = true;
             inputs.Cup = HoleContext.Cup;
-            inputs.Tee = HoleContext.Tee;    // the hole's marked box centre, always (design.md §16.6)
+            inputs.Tee = HoleContext.Tee;    // the hole's marked box centre, always
         }
         var golfer = GameManager.LocalPlayerAsGolfer;
         var own = golfer != null ? golfer.OwnBall : null;
@@ -337,7 +336,7 @@ internal sealed class MinimapView
         return inputs;
     }
 
-    /// <summary>The spectated golfer, or null (design.md §13.1: the local spectator state and that player's transform).</summary>
+    /// <summary>The spectated golfer, or null (the local spectator state and that player's transform).</summary>
     internal static PlayerInfo Spectated()
     {
         PlayerSpectator sp = GameManager.LocalPlayerAsSpectator;
@@ -352,7 +351,7 @@ internal sealed class MinimapView
         var picture = MapBuilder.Current;
         if (picture == null)
         {
-            _map.enabled = false;   // the ground shows through, neutral as before (design.md §10b.2)
+            _map.enabled = false;   // the ground shows through, neutral as before
             _tilesShown = false;
             // Detail tiles are released as well while there is no picture.
             DetailTiles.Request(default, 0f, 0f, false, false);
@@ -367,7 +366,7 @@ internal sealed class MinimapView
         Vector2 sizeCanvas = _content.rect.size;
         float heightPx = sizeCanvas.y * scale;
 
-        // Which detail level is wanted follows the zoom setting, or a fixed reach on the world map (design.md §9.2).
+        // Which detail level is wanted follows the zoom setting, or a fixed reach on the world map.
         float detailLevel = TileGrid.Level(FullMap != null ? 40f : Settings.ZoomMeters.Value, heightPx);
         // world.width / picture.width is the base picture's metres per pixel; last frame's answer
         // is passed back in.
