@@ -1,5 +1,5 @@
 /*
- * A rectangle of one mip level, used to queue and size texture uploads.
+ * A rectangle of one mip level, used to queue and size texture uploads, and its atlas position.
  */
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -11,5 +11,12 @@ namespace Minimap
     {
         internal int Level, X, Y, Width, Height;
         internal long Bytes => (long)Width * Height * 4;
+    }
+
+    internal struct UploadPiece
+    {
+        internal UploadBand Band;
+        internal int AtlasX;
+        internal int AtlasY;
     }
 }
