@@ -52,7 +52,7 @@ namespace Minimap
             "finding item boxes, checkpoints and jump pads without searching the scene";
         internal const string HudHookFeature = "finding the game's wind readout without searching the scene";
         internal const string AimLineFeature = "the watched player's aim line";
-        internal const string FullMapZoomFeature = "pausing swing pitch and gamepad look while the full map is up";
+        internal const string FullMapGateFeature = "pausing swing pitch and gamepad look while the full map is up";
         /// <summary>
         /// Matched with StartsWith, so the text after the final '|' may be anything.
         /// </summary>
@@ -161,10 +161,10 @@ namespace Minimap
             new Need("PlayerInfo", "Movement", Kind.Property, InputBlockFeature),
             new Need("PlayerMovement", "moveVector2d", Kind.Field, InputBlockFeature, "UnityEngine.Vector2"),
             new Need("PlayerMovement", "rawMoveVector2d", Kind.Field, InputBlockFeature, "UnityEngine.Vector2"),
-            new Need("PlayerInput", CanChangePitchPrefix, Kind.MethodPrefix, FullMapZoomFeature),
-            new Need("PlayerInput", "UsingGamepad", Kind.Property, FullMapZoomFeature),
-            new Need("OrbitCameraModule", "Rotate", Kind.Method, FullMapZoomFeature),
-            new Need("FirstPersonCameraModule", "Rotate", Kind.Method, FullMapZoomFeature),
+            new Need("PlayerInput", CanChangePitchPrefix, Kind.MethodPrefix, FullMapGateFeature),
+            new Need("PlayerInput", "UsingGamepad", Kind.Property, FullMapGateFeature),
+            new Need("OrbitCameraModule", "Rotate", Kind.Method, FullMapGateFeature),
+            new Need("FirstPersonCameraModule", "Rotate", Kind.Method, FullMapGateFeature),
             // Who swings right now, asked of the game's own golfer.
             new Need("PlayerGolfer", "IsAimingSwingNetworked", Kind.Method, AimLineFeature),
             // The game's own awake and teardown of each object, so

@@ -72,7 +72,7 @@ internal sealed class HudStyle {
 
     /// Main-thread adopter: takes the announced badge or, without hooks, searches the scene every two seconds.
     internal void Tick(float now) {
-        if (!GameAccess.FeatureWorks("matching the game's HUD font and wind badge")) return;
+        if (!GameAccess.FeatureWorks(GameAccess.HudStyleFeature)) return;
         if (_ui == null) {
             if (Announced != null) _ui = Announced;
             else {

@@ -126,7 +126,7 @@ namespace Minimap
             EditInput.Tick(true);
             // The cursor unlock is skipped when GameAccess reports the feature unavailable, and
             // Exit makes the same check before undoing it.
-            if (GameAccess.FeatureWorks("layout editing")) CursorManager.SetCursorForceUnlocked(true);
+            if (GameAccess.FeatureWorks(GameAccess.LayoutFeature)) CursorManager.SetCursorForceUnlocked(true);
             _outline.gameObject.SetActive(true);
             _handle.gameObject.SetActive(true);
             _mode = Mode.None;
@@ -138,7 +138,7 @@ namespace Minimap
             Active = false;
             _live.Set(false, Time.frameCount);
             EditInput.Tick(false);
-            if (GameAccess.FeatureWorks("layout editing")) CursorManager.SetCursorForceUnlocked(false);
+            if (GameAccess.FeatureWorks(GameAccess.LayoutFeature)) CursorManager.SetCursorForceUnlocked(false);
             _outline.gameObject.SetActive(false);
             _handle.gameObject.SetActive(false);
             _menu.gameObject.SetActive(false);

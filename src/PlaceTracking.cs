@@ -66,9 +66,9 @@ internal sealed class PlaceTracker {
         // Cleared before the early return, so a disabled feature or missing hole leaves the map
         // with no places.
         Places.Clear();
-        bool itemBoxes = Settings.ShowItemBoxes.Value && GameAccess.FeatureWorks("item boxes and checkpoints on the map");
-        bool checkpoints = Settings.ShowCheckpoints.Value && GameAccess.FeatureWorks("item boxes and checkpoints on the map");
-        bool jumpPads = Settings.ShowJumpPads.Value && GameAccess.FeatureWorks("jump pads on the map");
+        bool itemBoxes = Settings.ShowItemBoxes.Value && GameAccess.FeatureWorks(GameAccess.PlacesFeature);
+        bool checkpoints = Settings.ShowCheckpoints.Value && GameAccess.FeatureWorks(GameAccess.PlacesFeature);
+        bool jumpPads = Settings.ShowJumpPads.Value && GameAccess.FeatureWorks(GameAccess.JumpPadsFeature);
         // && binds tighter than ||: this returns when all three kinds are off or when there is no
         // hole.
         if (!itemBoxes && !checkpoints && !jumpPads || HoleContext.Hole == null) return;

@@ -120,33 +120,33 @@ public class Plugin : BaseUnityPlugin
 
         // Editing the layout pauses the game's input. If neither the menu input mode nor skipping
         // the game's player input is usable, say so.
-        if (GameAccess.FeatureWorks("skipping the game's player input while editing the layout (used when the menu input mode can't be)"))
+        if (GameAccess.FeatureWorks(GameAccess.InputBlockFeature))
             PatchInputGate();
         // The warning is logged only when neither way of pausing input works; if either one works,
         // nothing is logged.
-        if (!GameAccess.FeatureWorks("pausing game input with the game's menu input mode while editing the layout") &&
-            !GameAccess.FeatureWorks("skipping the game's player input while editing the layout (used when the menu input mode can't be)"))
+        if (!GameAccess.FeatureWorks(GameAccess.MenuInputFeature) &&
+            !GameAccess.FeatureWorks(GameAccess.InputBlockFeature))
             Log.LogWarning("Game input is not paused while editing the layout in this version of the game; clicks and movement there may also reach the game.");
 
         // Item boxes, checkpoints and jump pads: picked up when they turn up, with the scene search
         // as the fallback.
-        if (GameAccess.FeatureWorks("finding item boxes, checkpoints and jump pads without searching the scene"))
+        if (GameAccess.FeatureWorks(GameAccess.PlaceHooksFeature))
             PatchPlaces();
 
         // The game's HUD: its font and wind badge for the info strip.
-        if (GameAccess.FeatureWorks("matching the game's HUD font and wind badge") &&
-            GameAccess.FeatureWorks("finding the game's wind readout without searching the scene"))
+        if (GameAccess.FeatureWorks(GameAccess.HudStyleFeature) &&
+            GameAccess.FeatureWorks(GameAccess.HudHookFeature))
             PatchHudStyle();
 
         // The full map pauses swing pitch and gamepad look while it is up.
-        if (GameAccess.FeatureWorks("pausing swing pitch and gamepad look while the full map is up"))
+        if (GameAccess.FeatureWorks(GameAccess.FullMapGateFeature))
             PatchFullMapGate();
         else
             Log.LogWarning("While the full map is up, the mouse wheel may also change swing pitch and the right stick may also turn the camera in this version of the game.");
 
         // PatchHazardSkip runs before MapBuilder.Init, so TerrainSampler.HazardSkipReady is
         // already decided when the builder is initialised.
-        if (GameAccess.FeatureWorks("hole map"))
+        if (GameAccess.FeatureWorks(GameAccess.MapFeature))
         {
             PatchHazardSkip();
             MapBuilder.Init();
@@ -244,7 +244,7 @@ public class Plugin : BaseUnityPlugin
         {
             var gate = typeof(Patches.FullMapGate);
             // CanChangePitch is a local function, so only the compiler's own name can find it:
-            var pitch = GameAccess.MethodByPrefix(typeof(PlayerInput), "<Update>g__CanChangePitch|");
+            var pitch = GameAccess.MethodByPrefix(typeof(PlayerInput), GameAccess.CanChangePitchPrefix);
             Harmony.Patch(pitch, postfix: new HarmonyMethod(gate, nameof(Patches.FullMapGate.CanChangePitchPostfix)));
             // One prefix is shared by both camera modules, because both Rotate methods are gated
             // the same way.
@@ -266,7 +266,7 @@ public class Plugin : BaseUnityPlugin
     static void PatchHazardSkip()
     {
         // When the feature check fails, no patch is tried and HazardSkipReady stays false.
-        if (!GameAccess.FeatureWorks("skipping the game's level hazard check while reading terrain heights (used when building maps on holes with level hazards)"))
+        if (!GameAccess.FeatureWorks(GameAccess.HazardSkipFeature))
         {
             Log.LogWarning("Map heights leave out raised terrain pieces in this version of the game (the hazard check could not be skipped).");
             return;
@@ -311,7 +311,7 @@ public class Plugin : BaseUnityPlugin
         if (_updateSteps == null) MakeSteps();     // after GameAccess.Init, so the feature checks are decided
         // Read once per frame and shared by the four hole steps below, so they are either all
         // gated on or all off.
-        var hole = GameAccess.FeatureWorks("hole map");
+        var hole = GameAccess.FeatureWorks(GameAccess.MapFeature);
         // The edit keys run whatever the game supports, so editing can always be left.
         _updateSteps[0].Run(Report);
         if (hole)
@@ -405,7 +405,7 @@ public class Plugin : BaseUnityPlugin
         // was never created.
         using (Hitches.Measure("reach area (finishing)")) _fan.LateUpdate();
         // _lateSteps is still null until the first Update has run MakeSteps.
-        if (!GameAccess.FeatureWorks("minimap view") || _viewOff || _lateSteps == null) return;
+        if (!GameAccess.FeatureWorks(GameAccess.ViewFeature) || _viewOff || _lateSteps == null) return;
         if (_view == null && !_createStep.Run(Report)) return;   // nothing else can work without the view it builds
         // Runs only once a view exists, so a reset asked for before then waits until the view is
         // created.
