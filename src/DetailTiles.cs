@@ -106,7 +106,7 @@ internal static class DetailTiles
     /// <summary>Map extent the grid was made for.</summary>
     private static Rect _gridExtent;
 
-    /// <summary>One reading at a time, up to the touch budget, spread over frames. Null when idle.</summary>
+    /// <summary>One reading at a time, up to the time budget, spread over frames. Null when idle.</summary>
     private static BakeJob _job;
     /// <summary>
     /// The running job's tile, the tile it replaces and its water key, read back by FinishJob;
@@ -220,10 +220,10 @@ internal static class DetailTiles
         // At most the per-frame budget per frame; a build too long for it continues the next.
         Budget.Restart();
         // The allowance comes from the budget setting and the blended frame time.
-        var touchMs = TileGrid.TileBudgetMs(Settings.MapBudgetMs.Value, _frameMs);
+        var budgetMs = TileGrid.TileBudgetMs(Settings.MapBudgetMs.Value, _frameMs);
         // StartNext returning true loops back to advance the job it just started, or to start
         // another after a cache load; false means every wanted tile is current.
-        while (Budget.Elapsed.TotalMilliseconds < touchMs)
+        while (Budget.Elapsed.TotalMilliseconds < budgetMs)
         {
             if (_job != null)
             {
@@ -340,16 +340,16 @@ internal static class DetailTiles
         byte[] layer, float[] height, Tile replaces)
     {
         // A refresh of the tile that is still in place keeps its age and its last wanted frame.
-        var reshade = replaces != null && Tiles.TryGet(key, out var comes) && ReferenceEquals(comes, replaces);
+        var refresh = replaces != null && Tiles.TryGet(key, out var held) && ReferenceEquals(held, replaces);
         Tiles.Put(key, new Tile
         {
             Texture = texture,
             World = Grid.TileRect(key),
             WaterKey = water,
-            Since = reshade ? replaces.Since : Time.unscaledTime,
+            Since = refresh ? replaces.Since : Time.unscaledTime,
             Layer = layer,
             Height = height,
-            WantedFrame = reshade ? replaces.WantedFrame : 0
+            WantedFrame = refresh ? replaces.WantedFrame : 0
         });
     }
 
@@ -374,7 +374,7 @@ internal static class DetailTiles
             _gridExtent = extent;
             _gridStyle = style;
             // Keeps the tile cache on disk within 256 MB.
-            MapCache.PruneTilesInBackground(256L * 1024 * 1024);
+            MapCache.PruneTilesInBackground(MapCache.TileFolderLimitBytes);
         }
 
         // Approximately absorbs float noise in the requested level, while LevelSlots matches
@@ -390,15 +390,15 @@ internal static class DetailTiles
         var level = _level;
         // Returns the kept level for this exact value or makes a new one. Two are kept, so making
         // a third releases the least recently used level and its textures.
-        var grid = Levels.Get(level, () => new LevelTiles
+        var tiles = Levels.Get(level, () => new LevelTiles
         {
-            Grid = new TileGrid(extent, level, 256),
+            Grid = new TileGrid(extent, level, TileGrid.DefaultTilePx),
             Tiles = new TileLru<Tile>(Capacity, t => UnityEngine.Object.Destroy(t.Texture)),
             HoleKey = MapCache.Key(HoleContext.SceneName, Application.version,
                 HoleContext.Cup, level, style)
         }, out var made);
-        _active = grid;
-        if (made) Plugin.Log.LogInfo($"Detail tiles for {HoleContext.SceneName} at {level:0.###} m/px ({grid.Grid.Columns}x{grid.Grid.Rows} possible).");
+        _active = tiles;
+        if (made) Plugin.Log.LogInfo($"Detail tiles for {HoleContext.SceneName} at {level:0.###} m/px ({tiles.Grid.Columns}x{tiles.Grid.Rows} possible).");
         return true;
     }
 

@@ -22,7 +22,7 @@ internal static class EstimateReader
     internal static readonly RibbonModel Model = new();
 
     static bool _disabled;
-    static readonly ShotSample[] Buffer = new ShotSample[301];
+    static readonly ShotSample[] Buffer = new ShotSample[RibbonModel.SampleCount];
 
     // Called when the game sets up its terrain layers for the estimate; copies the results.
     internal static void OnSetTerrainLayers()
@@ -39,9 +39,9 @@ internal static class EstimateReader
             NativeArray<PlayerGolfer.SwingDistanceEstimation> estimates = GameAccess.EstimatedDistances();
             // An estimate that is not allocated, or that holds fewer than 301 entries, is ignored
             // and the model is left as it was.
-            if (!estimates.IsCreated || estimates.Length < 301) return;
+            if (!estimates.IsCreated || estimates.Length < RibbonModel.SampleCount) return;
 
-            for (int i = 0; i < 301; i++)
+            for (int i = 0; i < RibbonModel.SampleCount; i++)
             {
                 var e = estimates[i];
                 Buffer[i] = ShotSample.FromGame(e.layer, e.levelHazard, e.outOfBoundsHazard,

@@ -163,7 +163,7 @@ namespace Minimap
             // Yards are metres divided by 0.9144. Example: 9.9 m gives 99, and 12.3 m gives
             // 100012. Tenths keys top out at 99 because display * 10 stays under 99.5, so the
             // 100,000 offset keeps whole-unit keys clear of them.
-            float display = unit == DistanceUnit.Yards ? metres / 0.9144f : metres;
+            float display = unit == DistanceUnit.Yards ? metres / Units.MetresPerYard : metres;
             return display >= 9.95f ? 100_000 + Mathf.RoundToInt(display) : Mathf.RoundToInt(display * 10f);
         }
 

@@ -64,8 +64,7 @@ namespace Minimap
 
         internal static bool TryLoad(string key, out Texture2D tex)
         {
-            // Builds the same path that MapPath gives.
-            return TryLoadFile(Path.Combine(Folder, key + ".png"), out tex);
+            return TryLoadFile(MapPath(key), out tex);
         }
 
         internal static void Save(string key, Texture2D tex)
@@ -216,7 +215,7 @@ namespace Minimap
             // Example: a temporary last written two hours ago is deleted, and one written ten
             // minutes ago is kept.
             var cutoff = DateTime.UtcNow.AddHours(-1);
-            foreach (var f in new DirectoryInfo(folder).GetFiles("*.tmp"))
+            foreach (var f in new DirectoryInfo(folder).GetFiles("*" + TempSuffix))
                 if (f.LastWriteTimeUtc < cutoff) f.Delete();
         }
 

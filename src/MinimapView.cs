@@ -303,7 +303,7 @@ internal sealed class MinimapView
                 inputs.SpectatedBall = ball.transform.position;
                 inputs.SpectatedBallMoving = !ball.IsStationary;
                 // The watched player's aim line shows only while they are aiming a swing.
-                if (Settings.ShowRibbon.Value && GameAccess.FeatureWorks("the watched player's aim line") && IsAimingSwing(spectated.AsGolfer))
+                if (Settings.ShowRibbon.Value && GameAccess.FeatureWorks(GameAccess.AimLineFeature) && IsAimingSwing(spectated.AsGolfer))
                 {
                     _aimShow = true;
                     _aimBall = new Vector2(ball.transform.position.x, ball.transform.position.z);
@@ -367,7 +367,7 @@ internal sealed class MinimapView
         float heightPx = sizeCanvas.y * scale;
 
         // Which detail level is wanted follows the zoom setting, or a fixed reach on the world map.
-        float detailLevel = TileGrid.Level(FullMap != null ? 40f : Settings.ZoomMeters.Value, heightPx);
+        float detailLevel = TileGrid.Level(FullMap != null ? FullMapZoom.MinMetres : Settings.ZoomMeters.Value, heightPx);
         // world.width / picture.width is the base picture's metres per pixel; last frame's answer
         // is passed back in.
         _tilesShown = TileGrid.ShouldShow(world.width / picture.width, detailLevel, frame.MetresAcross, heightPx, _tilesShown);

@@ -41,7 +41,7 @@ internal sealed class ReachFan
     /// </summary>
     FanKey _scheduledKey;
     Vector2 _scheduledBall;
-    ShotSample[] _copy = new ShotSample[301];
+    ShotSample[] _copy = new ShotSample[RibbonModel.SampleCount];
     /// <summary>
     /// Set by Disable and never cleared, so a failure turns the fan off for the session.
     /// </summary>
@@ -165,7 +165,7 @@ internal sealed class ReachFan
 
         // A TempJob allocation, released in finally whether or not the job or the comparison
         // throws.
-        var results = new NativeArray<PlayerGolfer.SwingDistanceEstimation>(301, Allocator.TempJob);
+        var results = new NativeArray<PlayerGolfer.SwingDistanceEstimation>(RibbonModel.SampleCount, Allocator.TempJob);
         try
         {
             // Atan2(x, z) turns the golfer's facing into a compass yaw, the inverse of the (sin,
@@ -179,7 +179,7 @@ internal sealed class ReachFan
             float worst = 0f;
             // Compares distances sample by sample against EstimateReader's copy and keeps the
             // largest absolute difference in metres.
-            for (int i = 0; i < 301; i++)
+            for (int i = 0; i < RibbonModel.SampleCount; i++)
                 worst = Mathf.Max(worst, Mathf.Abs(results[i].distance - est.Sample(i).Distance));
             Plugin.Log.LogInfo($"Shot check: largest difference from the game's estimate is {worst:0.000} m ({(putt ? "putt" : "swing")}).");
         }
@@ -203,7 +203,7 @@ internal sealed class ReachFan
         Dispose();
         _results = new NativeArray<PlayerGolfer.SwingDistanceEstimation>[directions];
         for (int i = 0; i < directions; i++)
-            _results[i] = new NativeArray<PlayerGolfer.SwingDistanceEstimation>(301, Allocator.Persistent);
+            _results[i] = new NativeArray<PlayerGolfer.SwingDistanceEstimation>(RibbonModel.SampleCount, Allocator.Persistent);
         _handles = new JobHandle[directions];
         _yaws = new float[directions];
     }
@@ -311,7 +311,7 @@ internal sealed class ReachFan
                 ballFullStopMaxDampingSpeed = GameManager.GolfBallSettings.FullStopMaxDampingSpeed,
                 ballFullStopLinearDamping = GameManager.GolfBallSettings.FullStopLinearDamping,
                 deltaTime = Time.fixedDeltaTime
-            }.Schedule(301, 1);
+            }.Schedule(RibbonModel.SampleCount, 1);
         }
         // The flight job takes bearing and loft in radians and gravity as the signed y value. Both
         // jobs run 301 iterations with a batch size of 1, filling output.
@@ -327,7 +327,7 @@ internal sealed class ReachFan
             yawRad = yawRad, baseInitialSpeed = baseSpeed, fullInitialSpeed = fullSpeed,
             verticalGravity = Physics.gravity.y, pitchRad = pitchRad, airDragCoefficient = airDragCoefficient,
             deltaTime = Time.fixedDeltaTime
-        }.Schedule(301, 1);
+        }.Schedule(RibbonModel.SampleCount, 1);
     }
 
     void Disable(Exception e)

@@ -167,7 +167,7 @@ namespace Minimap
             // The aim ray under everything else, in dashes.
             if (_aimShow)
             {
-                int segs = AimLine.Dashes(_frame, _aimBall, _aimYaw, 9f, 6f, _aimDashes);
+                int segs = AimLine.Dashes(_frame, _aimBall, _aimYaw, AimLine.DashPx, AimLine.GapPx, _aimDashes);
 
                 for (int i = 0; i < segs; i++)
                 {
@@ -201,13 +201,13 @@ namespace Minimap
             _points[0] = _frame.WorldToMap(_model.BallWorld);
 
             // All 301 samples are projected, whatever ranges the segments cover.
-            for (int i = 0; i < 301; i++)
+            for (int i = 0; i < RibbonModel.SampleCount; i++)
             {
                 _points[i + 1] = _frame.WorldToMap(_model.Sample(i).PosWorld);
             }
 
             // Edge first, so the colours sit on top of it.
-            for (int i = 0; i < 301; i++)
+            for (int i = 0; i < RibbonModel.SampleCount; i++)
             {
                 Line(vh, _points[i], _points[i + 1], EdgeWidth, Edge);
             }

@@ -135,7 +135,7 @@ internal sealed class RibbonModel {
     }
 
     internal static Color32 HazardColour(byte hazard) =>
-        hazard >= 100 ? Brighten(Palette.ForLayer(TerrainLayer.Bumper, false), 0.3f)
+        hazard >= ShotSample.LevelHazardBase ? Brighten(Palette.ForLayer(TerrainLayer.Bumper, false), 0.3f)
             : Brighten(Palette.Water((OutOfBoundsHazard)(hazard - 1), false), 0.25f);
 
     private static Color32 Brighten(Color32 c, float t) => Mix(c, new Color32(255, 255, 255, 255), t);
@@ -144,6 +144,6 @@ internal sealed class RibbonModel {
     /// gives 100 + 155 × 0.45 = 169.75, rounded to 170.
     /// </summary>
     private static Color32 Mix(Color32 a, Color32 b, float t) => new(
-        (byte)Mathf.RoundToInt(a.r + ((int)b.r - a.r) * t), (byte)Mathf.RoundToInt(a.g + ((int)b.g - a.g) * t),
-        (byte)Mathf.RoundToInt(a.b + ((int)b.b - a.b) * t), 255);
+        (byte)Mathf.RoundToInt(a.r + (b.r - a.r) * t), (byte)Mathf.RoundToInt(a.g + (b.g - a.g) * t),
+        (byte)Mathf.RoundToInt(a.b + (b.b - a.b) * t), 255);
 }

@@ -507,7 +507,7 @@ namespace Minimap
                     // Row-major with row 0 at the bottom, the order SetPixels32 expects; a texel
                     // with no coverage is stored as transparent black.
                     pixels[y * size + x] = a == 0
-                        ? new Color32(0, 0, 0, 0)
+                        ? Clear
                         : new Color32((byte)(r / a), (byte)(g / a), (byte)(b / a), (byte)(a / (s * s)));
                 }
             }
@@ -526,16 +526,15 @@ namespace Minimap
                 wrapMode = TextureWrapMode.Clamp
             };
 
-            Texture2D clear = t;
             // A fresh Color32 array is all zeros, so the texture starts fully transparent. It
             // stays readable so that Tick can write into it later.
-            clear.SetPixels32(new Color32[IconSize * IconSize]);
-            clear.Apply(updateMipmaps: true, makeNoLongerReadable: false);
+            t.SetPixels32(new Color32[IconSize * IconSize]);
+            t.Apply(updateMipmaps: true, makeNoLongerReadable: false);
 
             // The list index taken here becomes this icon's slot in _iconPixels.
-            PendingIcons.Add((icon, clear));
+            PendingIcons.Add((icon, t));
 
-            return Sprite.Create(clear, new Rect(0, 0, IconSize, IconSize), new Vector2(.5f, .5f));
+            return Sprite.Create(t, new Rect(0, 0, IconSize, IconSize), new Vector2(.5f, .5f));
         }
 
         // Draws every pending icon's pixels off the main thread.

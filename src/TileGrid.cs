@@ -132,10 +132,10 @@ namespace Minimap
             int span = TilePx + 2 * Apron;
             // rasterOutput is read as span by span pixels, and each interior row is copied from (y
             // + Apron) * span + Apron: with span 266 and apron 5, row 0 starts at 1335.
-            var outIndices = new UnityEngine.Color32[TilePx * TilePx];
+            var pixels = new UnityEngine.Color32[TilePx * TilePx];
             for (int y = 0; y < TilePx; y++)
-                System.Array.Copy(rasterOutput, (y + Apron) * span + Apron, outIndices, y * TilePx, TilePx);
-            return outIndices;
+                System.Array.Copy(rasterOutput, (y + Apron) * span + Apron, pixels, y * TilePx, TilePx);
+            return pixels;
         }
 
         // Orders tiles by the distance of their centres from _sortCentre.
@@ -146,8 +146,8 @@ namespace Minimap
         /// </summary>
         private int ByDistance(TileKey a, TileKey b)
         {
-            var ra = TileRect(a); var da = (Vector2)ra.center - _sortCentre;
-            var rb = TileRect(b); var db = (Vector2)rb.center - _sortCentre;
+            var da = TileRect(a).center - _sortCentre;
+            var db = TileRect(b).center - _sortCentre;
             return da.sqrMagnitude.CompareTo(db.sqrMagnitude);
         }
     }

@@ -95,9 +95,9 @@ internal static class UploadPlan
                         // was built from.
                         if (prev.Level != level || prev.Y != y0 || prev.Height != y1 - y0 + 1) continue;
 
-                        int ax = Math.Min(prev.X, x0), bx = Math.Max(prev.X + prev.Width - 1, x1);
-                        prev.X = ax;
-                        prev.Width = bx - ax + 1;
+                        int left = Math.Min(prev.X, x0), right = Math.Max(prev.X + prev.Width - 1, x1);
+                        prev.X = left;
+                        prev.Width = right - left + 1;
                         list[i] = prev;
                         break;
                     }

@@ -112,7 +112,7 @@ internal static class ViewModel
         Vector2 half = state.Frame.SizePx * 0.5f;
         // The cap of 88 counts from the markers already present, so it limits only this call's
         // additions.
-        int limit = state.MarkerCount + 88;
+        int limit = state.MarkerCount + ViewState.PlaceBudget;
         for (int index = 0; index < places.Count && state.MarkerCount < limit; index++)
         {
             PlaceSnapshot snapshot = places[index];
