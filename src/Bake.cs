@@ -371,8 +371,8 @@ internal static class MipChain
     /// <param name="levels">The chain to update in place (the base level is <paramref name="pixels"/> itself).</param>
     internal static void Update(Color32[][] levels, Color32[] pixels, int width, int height, bool[] blocks)
     {
-        int prevBlocksAcross = BlocksAcross(width);
-        int prevBlocksDown = BlocksAcross(height);
+        int baseBlocksAcross = BlocksAcross(width);
+        int baseBlocksDown = BlocksAcross(height);
         Color32[] prev = pixels;
         int w = width, h = height;
         const int bs = 1 << BlockShift;
@@ -383,10 +383,10 @@ internal static class MipChain
             int nw = Math.Max(1, w >> 1), nh = Math.Max(1, h >> 1);
             int shift = i + 1;
             Color32[] cur = levels[i];
-            for (int rb = 0; rb < prevBlocksDown; rb++)
-                for (int cb = 0; cb < prevBlocksAcross; cb++)
+            for (int rb = 0; rb < baseBlocksDown; rb++)
+                for (int cb = 0; cb < baseBlocksAcross; cb++)
                 {
-                    if (!blocks[rb * prevBlocksAcross + cb]) continue;
+                    if (!blocks[rb * baseBlocksAcross + cb]) continue;
                     // The pixels of this level that the marked base block covers.
                     int x0 = cb * bs >> shift;
                     int x1 = Math.Min(nw - 1, (cb * bs + bs - 1) >> shift);

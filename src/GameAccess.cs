@@ -437,8 +437,7 @@ namespace Minimap
         internal static bool TryWindParts(WindInfoUi ui, out TextMeshProUGUI label, out Image background,
             out Image arrow, out Image outline)
         {
-            label = null; Image a = null; outline = null;
-            background = arrow = a;
+            label = null; background = arrow = outline = null;
             // The ui or the label reader is null when the feature was off or a lookup in Init
             // threw.
             if (ui == null || _windLabel == null) return false;

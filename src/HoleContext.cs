@@ -185,12 +185,12 @@ internal static class HoleContext
             // One step for both the main hazard and the pools.
             var step = Settings.WaterStepMetres.Value;
             // The pools are read again only when their count changed or a level moved.
-            var pools = PoolCount() != _pools.Count || PoolLevelsMoved(step);
-            if (pools) ReadPools();
+            var poolsChanged = PoolCount() != _pools.Count || PoolLevelsMoved(step);
+            if (poolsChanged) ReadPools();
             // WaterHeight moves only when the event fires, so slow drift is measured from the last
             // reported level: with a step of 0.25 and 2.0 reported, a rise to 2.2 stays quiet and
             // a later 2.3 fires.
-            if (LevelMoved(WaterHeight, level, step) | pools)
+            if (LevelMoved(WaterHeight, level, step) | poolsChanged)
             {
                 WaterHeight = level;
                 WaterType = MainOutOfBoundsHazard.Type;
@@ -244,9 +244,9 @@ internal static class HoleContext
         try
         {
             var index = CourseManager.CurrentHoleGlobalIndex;
-            var courses = GameManager.AllCourses?.allHoles;
-            return courses != null && index >= 0 && index < courses.Count
-                                   && courses[index] != null && courses[index].IsNight;
+            var holes = GameManager.AllCourses?.allHoles;
+            return holes != null && index >= 0 && index < holes.Count
+                                   && holes[index] != null && holes[index].IsNight;
         }
         catch (Exception)
         {

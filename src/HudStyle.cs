@@ -127,11 +127,11 @@ internal sealed class HudStyle {
     private static Rect Measure(RectTransform part, RectTransform bg) {
         // Maps the part's centre through world space into the background's local frame.
         var centre = (Vector2)bg.InverseTransformPoint(part.TransformPoint(part.rect.center));
-        var cone = part.lossyScale;
-        var bscale = bg.lossyScale;
+        var partScale = part.lossyScale;
+        var bgScale = bg.lossyScale;
         // Scaled by the ratio of lossy scales: a part 10 wide at scale 2 under a background at
         // scale 1 measures 20.
-        var size = new Vector2(part.rect.width * SafeRatio(cone.x, bscale.x), part.rect.height * SafeRatio(cone.y, bscale.y));
+        var size = new Vector2(part.rect.width * SafeRatio(partScale.x, bgScale.x), part.rect.height * SafeRatio(partScale.y, bgScale.y));
         return new Rect(centre - size * 0.5f, size);
     }
 

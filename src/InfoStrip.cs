@@ -147,12 +147,12 @@ namespace Minimap
             {
                 // While the charge is visible, the sample at ChargeIndex is read; otherwise the
                 // fixed index 300 is read.
-                float cap = ribbon.Sample(ribbon.ChargeVisible(now) ? ribbon.ChargeIndex : 300)
+                float distance = ribbon.Sample(ribbon.ChargeVisible(now) ? ribbon.ChargeIndex : 300)
                                   .Distance;
                 // Two low bits, the unit code and then the putt flag, so a switch between ROLL and
                 // CARRY rebuilds the text even at the same distance.
-                int key = (Quantise(cap, unit) * 2 + unitCode) * 2 + (ribbon.IsPutt != false ? 1 : 0);
-                if (key != _carryKey) { _carryKey = key; _carry.SetText((ribbon.IsPutt ? "ROLL " : "CARRY ") + Units.Format(cap, unit)); }
+                int key = (Quantise(distance, unit) * 2 + unitCode) * 2 + (ribbon.IsPutt ? 1 : 0);
+                if (key != _carryKey) { _carryKey = key; _carry.SetText((ribbon.IsPutt ? "ROLL " : "CARRY ") + Units.Format(distance, unit)); }
             }
         }
 

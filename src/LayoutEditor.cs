@@ -152,7 +152,7 @@ namespace Minimap
         {
             // Static, so it can run without an editor instance; it writes the same three settings
             // that dragging does.
-            Vector2 anchor = LayoutMath.Reset();
+            Vector2 anchor = LayoutMath.DefaultAnchor();
             Settings.AnchorX.Value = anchor.x;
             Settings.AnchorY.Value = anchor.y;
             Settings.HeightPercent.Value = LayoutMath.DefaultHeightPercent;

@@ -21,7 +21,7 @@ namespace Minimap
         private const float EdgeSnapPixels = 12f;
         private const float Grid = 0.01f;
 
-        internal static Vector2 Reset() => new Vector2(0.02f, 0.32f);
+        internal static Vector2 DefaultAnchor() => new Vector2(0.02f, 0.32f);
 
         internal static Vector2 Size(float heightPercent, float aspect, Vector2 screen)
         {

@@ -57,8 +57,7 @@ internal sealed class LevelSlots<T> where T : class
     {
         foreach (var slot in _slots)
         {
-            var value = slot.value;
-            _release?.Invoke(value);
+            _release?.Invoke(slot.value);
         }
 
         _slots.Clear();

@@ -39,11 +39,11 @@ namespace Minimap
         {
             Vector2 d = worldXZ - CentreWorld;
             float yaw = YawDeg * Mathf.Deg2Rad, sn = Mathf.Sin(yaw), cs = Mathf.Cos(yaw);
-            // A 2D rotation by the yaw. At yaw 0, northM is the X offset and eastM the Z offset;
-            // at yaw 90, northM = -d.y and eastM = d.x.
-            float northM = d.x * cs - d.y * sn, eastM = d.x * sn + d.y * cs;
+            // A 2D rotation by the yaw. At yaw 0, rightM is the X offset and upM the Z offset;
+            // at yaw 90, rightM = -d.y and upM = d.x.
+            float rightM = d.x * cs - d.y * sn, upM = d.x * sn + d.y * cs;
             float s = PixelsPerMetre;
-            return new Vector2(northM * s, eastM * s - CentreOffsetY);
+            return new Vector2(rightM * s, upM * s - CentreOffsetY);
         }
 
         // The inverse of WorldToMap, for the edit mode's dragged handles: a point on the map goes back to
@@ -53,11 +53,11 @@ namespace Minimap
             float s = PixelsPerMetre;
             // Undoes the centre offset before unscaling, which is the reverse of WorldToMap's
             // order.
-            float northM = px.x / s, eastM = (px.y + CentreOffsetY) / s;
+            float rightM = px.x / s, upM = (px.y + CentreOffsetY) / s;
             float yaw = YawDeg * Mathf.Deg2Rad, sn = Mathf.Sin(yaw), cs = Mathf.Cos(yaw);
             // Rotation by the transposed matrix, which inverts the rotation in WorldToMap, and
             // then the centre is added back.
-            return CentreWorld + new Vector2(northM * cs + eastM * sn, -northM * sn + eastM * cs);
+            return CentreWorld + new Vector2(rightM * cs + upM * sn, -rightM * sn + upM * cs);
         }
 
         // 'metresAcross' is a diameter - the map spans [-L/2, L/2] around the centre. When the

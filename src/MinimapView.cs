@@ -313,7 +313,7 @@ internal sealed class MinimapView
         }
 
         // The yaw that rotates the picture is eased so a camera turn does not snap it.
-        float rawYaw = GameAccess.TryGetCameraYaw(out float num) ? num : main != null ? main.transform.eulerAngles.y : 0f;
+        float rawYaw = GameAccess.TryGetCameraYaw(out float cameraYaw) ? cameraYaw : main != null ? main.transform.eulerAngles.y : 0f;
         if (!_yawInitialised) { _yaw = rawYaw; _yawInitialised = true; }
         // On the first frame _yaw already equals rawYaw, so the picture starts with no swing.
         _yaw = ViewModel.SmoothYaw(_yaw, rawYaw, dt);

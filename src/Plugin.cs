@@ -560,10 +560,10 @@ public class Plugin : BaseUnityPlugin
         // A hole, the minimap setting and no layout editing are all needed before the full map can
         // open.
         var available = !LayoutEditor.Active && HoleContext.Hole != null && Settings.Enabled.Value;
-        var heldChord = Keys.Held(Settings.FullMapKey.Value) || Keys.ButtonHeld(Settings.FullMapButton.Value);
+        var held = Keys.Held(Settings.FullMapKey.Value) || Keys.ButtonHeld(Settings.FullMapButton.Value);
         var pressed = Keys.Pressed(Settings.FullMapKey.Value) || Keys.ButtonPressed(Settings.FullMapButton.Value);
         // FullMapInput turns held and pressed input into show or hide according to FullMapMode.
-        var show = _fullMapInput.Update(available, heldChord, pressed, Settings.FullMapMode.Value);
+        var show = _fullMapInput.Update(available, held, pressed, Settings.FullMapMode.Value);
         // The pitch gate follows show exactly, so swing pitch resumes on the frame the map closes.
         Patches.FullMapGate.Open.Set(show, Time.frameCount);
         // look is only blocked when its hooks are in and a gamepad is in use

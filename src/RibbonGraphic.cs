@@ -98,10 +98,9 @@ namespace Minimap
             _model = model;
             _fan = fan;
             _frame = frame;
-            RibbonState state = model.State(now);
             // _state is the state actually drawn, chosen by ShotDisplay from the model's state and
             // showLine; FanShown is given that drawn state.
-            _state = ShotDisplay.Drawn(state, showLine);
+            _state = ShotDisplay.Drawn(model.State(now), showLine);
             _showFan = ShotDisplay.FanShown(_state, fanVisible, fan != null && fan.Complete);
             // The charge marker only appears on a Live ribbon, and only while the model reports it
             // visible at now.

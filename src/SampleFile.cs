@@ -75,8 +75,8 @@ namespace Minimap
             head.Flush();
             // leaveOpen keeps ms usable after the DeflateStream is disposed; disposing writes the
             // last compressed block before ToArray.
-            using (var gz = new DeflateStream(ms, CompressionLevel.Fastest, leaveOpen: true))
-                gz.Write(raw, 0, raw.Length);
+            using (var deflate = new DeflateStream(ms, CompressionLevel.Fastest, leaveOpen: true))
+                deflate.Write(raw, 0, raw.Length);
             return ms.ToArray();
         }
 
@@ -102,13 +102,13 @@ namespace Minimap
                 // Exactly three bytes per pixel are expected: one of layer and two of height
                 // difference.
                 var raw = new byte[count * 3];
-                using (var gz = new DeflateStream(
+                using (var deflate = new DeflateStream(
                     new MemoryStream(file, HeaderBytes, file.Length - HeaderBytes), CompressionMode.Decompress))
                 {
                     int got = 0;
                     while (got < raw.Length)
                     {
-                        int n = gz.Read(raw, got, raw.Length - got);
+                        int n = deflate.Read(raw, got, raw.Length - got);
                         // A stream that ends before every byte is filled fails the decode.
                         if (n <= 0) return false;
                         got += n;
