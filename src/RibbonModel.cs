@@ -44,7 +44,7 @@ internal sealed class RibbonModel {
     internal void Extend(ShotSample[] src, int fromInclusive) {
         int run = SegmentCount;
         // Segments from the join on are dropped and one across it ends before it, so the new
-        // samples are grouped afresh.
+        // samples are grouped afresh, as Replace groups them.
         while (run > 0 && _segments[run - 1].From >= fromInclusive) run--;
         if (run > 0 && _segments[run - 1].To >= fromInclusive) _segments[run - 1].To = fromInclusive - 1;
         // MaxDistance only grows here, so it keeps the longest distance seen since the last
@@ -52,12 +52,7 @@ internal sealed class RibbonModel {
         for (int i = fromInclusive; i < SampleCount; i++) {
             _samples[i] = src[i];
             MaxDistance = Mathf.Max(MaxDistance, _samples[i].Distance);
-            // Merges only when the last segment ends right before sample i and the sample before
-            // it matches; otherwise a new segment starts at i.
-            if (run > 0 && _segments[run - 1].To == i - 1 && SameRun(in _samples[i - 1], in _samples[i]))
-                _segments[run - 1].To = i;
-            else
-                _segments[run++] = new RibbonSegment {From = i, To = i, Colour = ColourFor(in _samples[i])};
+            Group(ref run, i);
         }
         SegmentCount = run;
         Version++;
@@ -79,14 +74,19 @@ internal sealed class RibbonModel {
         int n = 0;
         for (int i = 0; i < SampleCount; i++) {
             maxD = Mathf.Max(maxD, _samples[i].Distance);
-            // Each sample is compared with its segment's first sample, and To is inclusive: layers
-            // A, A, B give segments 0..1 and 2..2.
-            if (n > 0 && SameRun(in _samples[_segments[n - 1].From], in _samples[i])) _segments[n - 1].To = i;
-            else _segments[n++] = new RibbonSegment { From = i, To = i, Colour = ColourFor(in _samples[i]) };
+            Group(ref n, i);
         }
         SegmentCount = n;
         MaxDistance = maxD;
         Version++;
+    }
+
+    /// Adds sample i to the last of the n segments when it continues that run, else starts a new one.
+    private void Group(ref int n, int i) {
+        // Each sample is compared with its segment's first sample, and To is inclusive: layers
+        // A, A, B give segments 0..1 and 2..2.
+        if (n > 0 && SameRun(in _samples[_segments[n - 1].From], in _samples[i])) _segments[n - 1].To = i;
+        else _segments[n++] = new RibbonSegment { From = i, To = i, Colour = ColourFor(in _samples[i]) };
     }
 
     internal void MarkHidden(float now) {
